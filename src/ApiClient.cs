@@ -45,7 +45,7 @@ namespace DorleLia
             if (cert == null) return false;
             try
             {
-                var hash = cert.GetCertHashString(HashAlgorithmName.SHA256);
+                var hash = BitConverter.ToString(SHA256.Create().ComputeHash(cert.RawData)).Replace("-", "");
                 // Case-insensitive because Apply upper-cases the pin while the hash string format
                 // may differ.
                 return string.Equals(hash, CloudConfig.PinSha256, StringComparison.OrdinalIgnoreCase);
@@ -83,7 +83,7 @@ namespace DorleLia
                     sb.Append(c.Name).Append('=').Append(c.Value).Append("; ");
                 var direc = System.IO.Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(direc)) System.IO.Directory.CreateDirectory(direc);
-                System.IO.File.WriteAllText(path, sb.ToString().TrimEnd());
+                System.IO.File.WriteAllText(path, sb.ToString().TrimEnd(' ', ';'));
             }
             catch { }
         }

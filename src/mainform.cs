@@ -606,10 +606,14 @@ public class MainForm : Form
         _btnRegen.Click += async (_, _) => await Regenerate();
         _btnCopy.Click += (_, _) => CopyLastAnswer();
         _btnClear.Click += (_, _) => ClearConversation();
+        topBar.Controls.AddRange(new Control[] { _btnWeb, _btnRegen, _btnCopy, _btnClear });
         topBar.Resize += (_, _) =>
         {
             _modelBox.Location = new Point(18, 11);
             _modelBox.Size = new Size(150, 28);
+            int x = 180;
+            foreach (var b in new[] { _btnWeb, _btnRegen, _btnCopy, _btnClear })
+            { b.Location = new Point(x, 10); b.Size = new Size(88, 28); x += 96; }
         };
 
         // ---- 中间：聊天区 ----
@@ -865,7 +869,7 @@ public class MainForm : Form
         // The width is computed once here. Later width changes are handled by the _convRows Resize
         // handler.
         int w = Math.Max(60, _convRows.ClientSize.Width -
-                            (_convRows.VerticalScroll.Visible ? 22 : 6));
+                            (_convRows.VerticalScroll.Visible ? 30 : 16));
 
         for (int i = 0; i < _convList.Items.Count; i++)
         {
