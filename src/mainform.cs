@@ -389,6 +389,7 @@ public class MainForm : Form
         if (_split != null)
         {
             _split.Panel1.BackColor = C_PANEL;
+            foreach (Control c in _split.Panel1.Controls) c.BackColor = C_PANEL;   // 品牌头、会话列表、底部栏
             _split.Panel2.BackColor = C_BG;
             _split.BackColor = _dark ? Color.FromArgb(40, 40, 44) : Color.FromArgb(228, 229, 234);
         }

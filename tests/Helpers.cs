@@ -79,11 +79,19 @@ internal static class Ui
         using (var api = new ApiClient())
             Wait(api.PostJsonAsync("/api/auth/register", new { phone, username = n, password = "pw", confirm = "pw" }));
         var form = Open();
-        Get<TextBox>(form, "_userBox").Text = n;
-        Get<TextBox>(form, "_passBox").Text = "pw";
+        Fill(form, "", n, "pw", "");
         Press(form, "_loginBtn");
         Until(() => Get<Panel>(form, "_chatPage").Visible);
         return form;
+    }
+
+    /// <summary>填登录页的四个框。</summary>
+    public static void Fill(MainForm form, string phone, string user, string pass, string pass2)
+    {
+        Get<TextBox>(form, "_phoneBox").Text = phone;
+        Get<TextBox>(form, "_userBox").Text = user;
+        Get<TextBox>(form, "_passBox").Text = pass;
+        Get<TextBox>(form, "_pass2Box").Text = pass2;
     }
 
     /// <summary>点窗口上看得见的按钮。</summary>

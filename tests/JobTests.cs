@@ -25,20 +25,14 @@ public class JobTests
     {
         var (name, phone) = NewUser();
         using var form = Open();
-        Get<TextBox>(form, "_phoneBox").Text = phone;
-        Get<TextBox>(form, "_userBox").Text = name;
-        Get<TextBox>(form, "_passBox").Text = "pw";
-        Get<TextBox>(form, "_pass2Box").Text = "pw";
+        Fill(form, phone, name, "pw", "pw");
         Press(form, "_registerBtn");
         Until(() => Get<Panel>(form, "_chatPage").Visible);
         Assert.Equal($"账号：{name}", Get<ToolStripStatusLabel>(form, "_statusUser").Text);
 
         // 同一手机号再注册：显示服务端的错误
         using var again = Open();
-        Get<TextBox>(again, "_phoneBox").Text = phone;
-        Get<TextBox>(again, "_userBox").Text = name + "x";
-        Get<TextBox>(again, "_passBox").Text = "pw";
-        Get<TextBox>(again, "_pass2Box").Text = "pw";
+        Fill(again, phone, name + "x", "pw", "pw");
         Press(again, "_registerBtn");
         Until(() => Get<Button>(again, "_registerBtn").Enabled && Get<Label>(again, "_loginStatus").Text != "注册中…");
         Assert.Equal("该手机号已注册", Get<Label>(again, "_loginStatus").Text);
@@ -51,8 +45,7 @@ public class JobTests
         using (var api = new ApiClient())
             Wait(api.PostJsonAsync("/api/auth/register", new { phone, username = name, password = "pw", confirm = "pw" }));
         using var form = Open();
-        Get<TextBox>(form, "_userBox").Text = name;
-        Get<TextBox>(form, "_passBox").Text = "wrong";
+        Fill(form, "", name, "wrong", "");
         Call(form, "DoLogin");
         Assert.Equal("用户名或密码错误", Get<Label>(form, "_loginStatus").Text);
 
@@ -203,6 +196,7 @@ public class JobTests
         var before = Get<RichTextBox>(form, "_chatBox").Text;
         Press(form, "_themeBottom");
         Assert.Equal(System.Drawing.Color.White, form.BackColor);
+        Assert.Equal(System.Drawing.Color.FromArgb(245, 245, 247), Get<Label>(form, "_brandLabel").Parent.BackColor);
         Assert.Equal("深色外观", Get<Button>(form, "_themeBottom").Text);
         Assert.Equal(before, Get<RichTextBox>(form, "_chatBox").Text);
     }

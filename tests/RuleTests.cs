@@ -24,14 +24,14 @@ public class RuleTests
     [Fact]
     public void CloudConfigApplyTakesOnlyValuesOfTheRightTypeAndShape()
     {
-        var server = CloudConfig.Server;
+        var (server, poll) = (CloudConfig.Server, CloudConfig.PollIntervalMs);
         void Apply(string json) => CloudConfig.Apply(JsonDocument.Parse(json).RootElement);
 
         Apply("""[{"server": "https://elsewhere"}]""");
         Apply("""{"server": 5, "pin_sha256": true, "download_url": [], "poll_interval": "60000", "latest_version": 8}""");
         Apply("""{"server": "http://plain:1", "download_url": "http://plain/", "pin_sha256": "abc"}""");
         Assert.Equal(server, CloudConfig.Server);
-        Assert.Equal(15000, CloudConfig.PollIntervalMs);
+        Assert.Equal(poll, CloudConfig.PollIntervalMs);
 
         Apply("""{"server": "HTTPS://other:2", "download_url": "https://get/", "pin_sha256": "%s", "latest_version": "9.1"}""".Replace("%s", new string('a', 64)));
         Assert.Equal("HTTPS://other:2", CloudConfig.Server);
@@ -101,10 +101,7 @@ public class RuleTests
         var status = Get<Label>(form, "_loginStatus");
         string Register(string phone, string user, string pass, string pass2)
         {
-            Get<TextBox>(form, "_phoneBox").Text = phone;
-            Get<TextBox>(form, "_userBox").Text = user;
-            Get<TextBox>(form, "_passBox").Text = pass;
-            Get<TextBox>(form, "_pass2Box").Text = pass2;
+            Fill(form, phone, user, pass, pass2);
             Call(form, "DoRegister");
             return status.Text;
         }
