@@ -755,8 +755,8 @@ public class MainForm : Form
         _tick = new System.Windows.Forms.Timer { Interval = CloudConfig.PollIntervalMs };
         _tick.Tick += async (_, _) => await TickAsync();
         // The cloud check runs before the timer starts, so a blocked version closes the form
-        // before any polling. The first tick is then run at once instead of waiting one interval.
-        Shown += async (_, _) => { await CloudCheckAsync(); _tick.Start(); await TickAsync(); };
+        // and no polling starts. The first tick is then run at once instead of waiting one interval.
+        Shown += async (_, _) => { await CloudCheckAsync(); if (IsDisposed) return; _tick.Start(); await TickAsync(); };
     }
 
     /// <summary>启动时查云端控制台：弱更提醒 / 强更拦截 / 拉取心跳频率。</summary>
@@ -981,14 +981,15 @@ public class MainForm : Form
         RefreshConvRows();
         SaveConvs();
         // There is never a state with zero conversations. Deleting the last one immediately adds a
-        // fresh default one.
-        if (_convs.Count == 0) NewConversation(initial: true);
+        // fresh default one, which is then shown in place of the deleted messages.
+        if (_convs.Count == 0) { _curConv = -1; NewConversation(initial: true); }
         else
         {
             // When the open conversation is deleted, it moves to the one that slid into its slot,
-            // or to the new last one. For example, deleting index 2 of 3 opens index 1. Deleting
-            // an earlier index shifts _curConv down so it still points at the same conversation.
-            if (idx == _curConv) { _curConv = -1; SwitchConversation(Math.Min(idx, _convs.Count - 1)); }
+            // or to the new last one. For example, deleting index 2 of 3 opens index 1. It is
+            // selected in the hidden list, so its card is highlighted too. Deleting an earlier
+            // index shifts _curConv down so it still points at the same conversation.
+            if (idx == _curConv) { _curConv = -1; _convList.SelectedIndex = Math.Min(idx, _convs.Count - 1); }
             else if (idx < _curConv) _curConv--;
         }
     }
@@ -1114,6 +1115,9 @@ public class MainForm : Form
         };
 
         var sb = new StringBuilder();
+        // The reply is written to the chat view only while its conversation is the one shown.
+        bool OnScreen() => _convs.IndexOf(conv) == _curConv;
+        int start = _chatBox.TextLength;
         AppendChatRaw("Melbera：");
         try
         {
@@ -1124,26 +1128,26 @@ public class MainForm : Form
                 if (chunk.StartsWith("[ERR]"))
                 {
                     // 在只读聊天框里用系统符号标记（不带表情）
-                    AppendChatRaw("\n[服务端错误] " + chunk.Substring(5) + "\n");
+                    if (OnScreen()) AppendChatRaw("\n[服务端错误] " + chunk.Substring(5) + "\n");
                     break;
                 }
                 sb.Append(chunk);
-                AppendRaw(chunk);
+                if (OnScreen()) start = RedrawReply(start, sb.ToString());
             }
             if (sb.Length > 0) conv.Messages.Add(new Msg { Role = "assistant", Content = sb.ToString() });
-            AppendRaw("\n\n");
+            if (OnScreen()) AppendRaw("\n\n");
             SetConn("已连接");
         }
         catch (OperationCanceledException)
         {
             // On cancel, the partial answer received so far is kept in the history.
             if (sb.Length > 0) conv.Messages.Add(new Msg { Role = "assistant", Content = sb.ToString() });
-            AppendRaw("\n[已停止]\n\n");
+            if (OnScreen()) AppendRaw("\n[已停止]\n\n");
             SetConn("已连接");
         }
         catch (Exception ex)
         {
-            AppendRaw("\n[网络错误] " + ex.Message + "\n\n");
+            if (OnScreen()) AppendRaw("\n[网络错误] " + ex.Message + "\n\n");
             SetConn("连接中断");
         }
         finally
@@ -1193,6 +1197,8 @@ public class MainForm : Form
             useWeb = WebOn
         };
         var sb = new StringBuilder();
+        bool OnScreen() => _convs.IndexOf(conv) == _curConv;
+        int start = _chatBox.TextLength;
         AppendChatRaw("Melbera：");
         try
         {
@@ -1200,25 +1206,25 @@ public class MainForm : Form
             {
                 if (chunk.StartsWith("[ERR]"))
                 {
-                    AppendChatRaw("\n[服务端错误] " + chunk.Substring(5) + "\n");
+                    if (OnScreen()) AppendChatRaw("\n[服务端错误] " + chunk.Substring(5) + "\n");
                     break;
                 }
                 sb.Append(chunk);
-                AppendRaw(chunk);
+                if (OnScreen()) start = RedrawReply(start, sb.ToString());
             }
             if (sb.Length > 0) conv.Messages.Add(new Msg { Role = "assistant", Content = sb.ToString() });
-            AppendRaw("\n\n");
+            if (OnScreen()) AppendRaw("\n\n");
             SetConn("已连接");
         }
         catch (OperationCanceledException)
         {
             // Unlike SendMessage, a cancelled regeneration stores no partial text.
-            AppendRaw("\n[已停止]\n\n");
+            if (OnScreen()) AppendRaw("\n[已停止]\n\n");
             SetConn("已连接");
         }
         catch (Exception ex)
         {
-            AppendRaw("\n[网络错误] " + ex.Message + "\n\n");
+            if (OnScreen()) AppendRaw("\n[网络错误] " + ex.Message + "\n\n");
             SetConn("连接中断");
         }
         finally
@@ -1255,6 +1261,19 @@ public class MainForm : Form
         AppendChatRaw(who + "：");
         // The two trailing newlines give the blank line between messages.
         AppendRaw(content + "\n\n");    // 内容 + 空行，段间距靠这两个换行
+    }
+
+    /// <summary>流式回复：每到一段就从回复开头整段重画，跨段的 ``` 围栏仍成一个代码块。</summary>
+    private int RedrawReply(int start, string reply)
+    {
+        // After a switch away and back the view holds only the history, so the reply starts at
+        // its end.
+        start = Math.Min(start, _chatBox.TextLength);
+        _chatBox.Select(start, _chatBox.TextLength - start);
+        _chatBox.SelectedText = "";
+        AppendChatRaw("Melbera：");
+        AppendRaw(reply);
+        return start;
     }
 
     private void AppendChatRaw(string text)

@@ -139,6 +139,18 @@ public class JobTests
         Assert.Equal(4, saved.GetArrayLength());
         Assert.StartsWith("第 2 次回答", saved[3].GetProperty("Content").GetString());
 
+        // 分段到达的 ``` 围栏仍显示为代码块
+        Send(form, "```\nx = 1\n```");
+        Assert.DoesNotContain("```", chat.Text);
+
+        // 生成中切到新对话：余下的回答不写进新对话
+        Get<TextBox>(form, "_inputBox").Text = new string('z', 400);
+        Press(form, "_sendBtn");
+        Until(() => chat.Text.Contains("Melbera：第 4 次回答"));
+        Press(form, "_newConvBtn");
+        Until(() => !Get<bool>(form, "_streaming"));
+        Assert.Equal("", chat.Text);
+
         // 服务端拒绝时显示它的错误
         ExpireSession(form);
         Send(form, "again");

@@ -120,7 +120,7 @@ public class RuleTests
     [Fact]
     public void DeletingKeepsAnOpenConversationAndADamagedStoreStartsFresh()
     {
-        using (var form = Open())
+        using (var form = LoggedIn(out _))
         {
             Call(form, "NewConversation", false);
             Call(form, "NewConversation", false);
@@ -133,9 +133,11 @@ public class RuleTests
             Call(form, "DeleteConversation");
             Assert.Equal(0, Get<int>(form, "_curConv"));
             list.SelectedIndex = 0;
+            Send(form, "hi");
             Call(form, "DeleteConversation");
             Assert.Equal(new[] { "默认对话" }, list.Items.Cast<string>());
             Assert.Equal(0, Get<int>(form, "_curConv"));
+            Assert.Equal("", Get<RichTextBox>(form, "_chatBox").Text);
         }
         System.IO.File.WriteAllText(ConvFile, "[{\"Id\": 1");
         using var damaged = Open(fresh: false);
