@@ -81,8 +81,8 @@ namespace DorleLia
                 // loses the others.
                 foreach (Cookie c in _cookies.GetCookies(uri))
                     sb.Append(c.Name).Append('=').Append(c.Value).Append("; ");
-                var direc = System.IO.Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(direc)) System.IO.Directory.CreateDirectory(direc);
+                var dir = System.IO.Path.GetDirectoryName(path);
+                if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);
                 System.IO.File.WriteAllText(path, sb.ToString().TrimEnd(' ', ';'));
             }
             catch { }

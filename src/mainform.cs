@@ -259,10 +259,10 @@ public class MainForm : Form
         {
             var (code, status) = await _api.GetJsonAsync("/api/auth/status");
             if (code == 200 && status.ValueKind == JsonValueKind.Object &&
-                status.TryGetProperty("username", out var uu) &&
-                uu.ValueKind == JsonValueKind.String && uu.GetString()!.Length > 0)
+                status.TryGetProperty("username", out var un) &&
+                un.ValueKind == JsonValueKind.String && un.GetString()!.Length > 0)
             {
-                _username = uu.GetString()!;
+                _username = un.GetString()!;
                 SetUser(_username);
                 SetConn("已连接");
                 ShowLogin(false);
@@ -764,13 +764,13 @@ public class MainForm : Form
     {
         try
         {
-            var (reachable, mode, rawText) = await _api.CheckCloudAsync();
+            var (configOk, status, message) = await _api.CheckCloudAsync();
             // The poll interval is re-read after the check because the check may change the
             // configured frequency.
             _tick.Interval = CloudConfig.PollIntervalMs;
-            // A blocked mode or the force flag always closes the window, whether or not the
+            // A blocked status or the force flag always closes the window, whether or not the
             // download page could be opened.
-            if (mode == "blocked" || CloudConfig.ForceUpdate)
+            if (status == "blocked" || CloudConfig.ForceUpdate)
             {
                 // 强制更新：拦截，必须更到最新版本才能继续
                 var dr = MessageBox.Show(
@@ -780,7 +780,7 @@ public class MainForm : Form
                 Close();
                 return;
             }
-            if (mode == "deprecated")
+            if (status == "deprecated")
             {
                 // 弱更：提醒升级，用户可继续用
                 MessageBox.Show($"当前版本即将停止支持，建议尽快更新到 {CloudConfig.LatestVersion}。",
