@@ -584,10 +584,8 @@ public class MainForm : Form
         _split.Panel1.Controls.Add(themeBar);
 
         // ---- 右侧：顶部模型栏 / 中间聊天区 / 底部输入栏 ----
-        var rightWrap = new Panel { Dock = DockStyle.Fill, BackColor = C_BG };
-        _rightWrap = rightWrap;
-        var topBar = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BG };
-        _topBar = topBar;
+        _rightWrap = new Panel { Dock = DockStyle.Fill, BackColor = C_BG };
+        _topBar = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BG };
         _modelBox = new ComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -598,7 +596,7 @@ public class MainForm : Form
         };
         _modelBox.Items.AddRange(new object[] { "快速模式", "专家模式" });
         _modelBox.SelectedIndex = 0;
-        topBar.Controls.Add(_modelBox);
+        _topBar.Controls.Add(_modelBox);
 
         _btnWeb = ToggleButton("联网搜索", false);
         _btnRegen = SmallButton("重新生成");
@@ -607,8 +605,8 @@ public class MainForm : Form
         _btnRegen.Click += async (_, _) => await Regenerate();
         _btnCopy.Click += (_, _) => CopyLastAnswer();
         _btnClear.Click += (_, _) => ClearConversation();
-        topBar.Controls.AddRange(new Control[] { _btnWeb, _btnRegen, _btnCopy, _btnClear });
-        topBar.Resize += (_, _) =>
+        _topBar.Controls.AddRange(new Control[] { _btnWeb, _btnRegen, _btnCopy, _btnClear });
+        _topBar.Resize += (_, _) =>
         {
             _modelBox.Location = new Point(18, 11);
             _modelBox.Size = new Size(150, 28);
@@ -631,8 +629,7 @@ public class MainForm : Form
         };
 
         // ---- 输入栏：输入框 + 发送按钮 + 说明 ----
-        var inputPanel = new Panel { Dock = DockStyle.Bottom, Height = 96, BackColor = C_BG, };
-        _inputPanel = inputPanel;
+        _inputPanel = new Panel { Dock = DockStyle.Bottom, Height = 96, BackColor = C_BG, };
         _inputBox = new TextBox
         {
             Multiline = true,
@@ -662,28 +659,27 @@ public class MainForm : Form
                 await SendMessage();
             }
         };
-        var hint = new Label { Text = "回答由 AI 生成，重要内容请核实。", ForeColor = C_SUB, AutoSize = true, BackColor = Color.Transparent };
-        _hintLabel = hint;
+        _hintLabel = new Label { Text = "回答由 AI 生成，重要内容请核实。", ForeColor = C_SUB, AutoSize = true, BackColor = Color.Transparent };
 
-        inputPanel.Controls.Add(_inputBox);
-        inputPanel.Controls.Add(_sendBtn);
-        inputPanel.Controls.Add(hint);
-        inputPanel.Resize += (_, _) =>
+        _inputPanel.Controls.Add(_inputBox);
+        _inputPanel.Controls.Add(_sendBtn);
+        _inputPanel.Controls.Add(_hintLabel);
+        _inputPanel.Resize += (_, _) =>
         {
             _inputBox.Location = new Point(12, 10);
-            _inputBox.Size = new Size(inputPanel.Width - 84, inputPanel.Height - 32);
-            _sendBtn.Location = new Point(inputPanel.Width - 62, 10);
-            _sendBtn.Size = new Size(46, inputPanel.Height - 32);
-            hint.Location = new Point(14, inputPanel.Height - 20);
+            _inputBox.Size = new Size(_inputPanel.Width - 84, _inputPanel.Height - 32);
+            _sendBtn.Location = new Point(_inputPanel.Width - 62, 10);
+            _sendBtn.Size = new Size(46, _inputPanel.Height - 32);
+            _hintLabel.Location = new Point(14, _inputPanel.Height - 20);
         };
 
         // The same ordering rule applies here: the chat box fills whatever the input bar and the
         // top bar leave.
-        rightWrap.Controls.Add(_chatBox);
-        rightWrap.Controls.Add(inputPanel);
-        rightWrap.Controls.Add(topBar);
+        _rightWrap.Controls.Add(_chatBox);
+        _rightWrap.Controls.Add(_inputPanel);
+        _rightWrap.Controls.Add(_topBar);
 
-        _split.Panel2.Controls.Add(rightWrap);
+        _split.Panel2.Controls.Add(_rightWrap);
 
         // SplitContainer 约束："左列 窄 · 右侧 较大"，程序化兜底
         void FitSplit()
